@@ -1,0 +1,47 @@
+using Microsoft.SqlServer.Management.Smo;
+using Microsoft.SqlServer.Dts.Pipeline;
+using System;
+using Microsoft.SqlServer.Dts.Pipeline.Wrapper;
+using Microsoft.SqlServer.Dts.Runtime;
+using Microsoft.SqlServer.Dts.Runtime.Wrapper;
+using Microsoft.SqlServer.Dts.DtsClient;
+using System.Runtime.Remoting.Messaging;
+using Microsoft.SqlServer.Server;
+using System.Runtime.Remoting.Metadata;
+using System.IO;
+
+namespace ssisGen
+{
+    class Program
+    {
+        static void Main(string[] args)
+        {
+            if (args.Length == 0) { Console.WriteLine("Path is missing"); return; }
+            string filePath = args[0];
+            // A missing path still runs, but against a fixed fallback file, so a typo is not
+            // reported.
+            if (!File.Exists(filePath)) filePath = @"C:\Users\user\Desktop\sample.txt"; 
+
+            // Table creation and package generation both depend on this request; a null result
+            // fails on first member access.
+            RequestMetadata requestMetadata = RequestParser.extractMetadata(filePath);
+
+            Console.WriteLine(string.Format("Request : {0}", requestMetadata));
+
+
+            //Create Destination Table if not exists
+            SqlHelper.CreateDestinationTable(requestMetadata);
+
+
+
+            //Generate a SSIS package
+            PackageGenerator.GenerateSsisPackage(requestMetadata);
+
+
+            // Blocks until a key is pressed, so the tool cannot finish unattended.
+            Console.ReadKey();
+
+
+        }
+    }
+}
