@@ -1,10 +1,7 @@
-using Microsoft.SqlServer.Management.Smo;
-using Microsoft.SqlServer.Dts.Pipeline;
 using System;
 using Microsoft.SqlServer.Dts.Pipeline.Wrapper;
 using Microsoft.SqlServer.Dts.Runtime;
 using Microsoft.SqlServer.Dts.Runtime.Wrapper;
-using Microsoft.SqlServer.Dts.DtsClient;
 using System.Runtime.Remoting.Messaging;
 using Microsoft.SqlServer.Server;
 using System.Runtime.Remoting.Metadata;
