@@ -99,8 +99,8 @@ namespace ssisGen
             oleDstWrapper.SetComponentProperty("AccessMode", 3);
             // Zero commits the whole load as one batch.
             oleDstWrapper.SetComponentProperty("FastLoadMaxInsertCommitSize", 0);
-            // The table name is fixed here, while SqlHelper creates a table named after FileName.
-            oleDstWrapper.SetComponentProperty("OpenRowset", "dbo.target");  // target table
+            // The table that SqlHelper created, named after FileName.
+            oleDstWrapper.SetComponentProperty("OpenRowset", "[dbo].[" + (requestMetadata.FileName ?? "").Replace("]", "]]") + "]");  // target table
             oleDstWrapper.SetComponentProperty("FastLoadOptions", "TABLOCK,CHECK_CONSTRAINTS");
             oleDstWrapper.SetComponentProperty("FastLoadKeepIdentity", false);
             oleDstWrapper.SetComponentProperty("FastLoadKeepNulls", false);
@@ -140,9 +140,8 @@ namespace ssisGen
             {
                 // Skipped so the identity column is filled by the database.
                 if (outCol.Name.ToLower().Equals("id")) continue;
-                // Matching is by exact column name, so source and target names must agree or the
-                // column stays unmapped.
-                IDTSExternalMetadataColumn100 extCol = extCols[outCol.Name];
+                // The external column is the target column of the mapping this source column comes from.
+                IDTSExternalMetadataColumn100 extCol = extCols[requestMetadata.Mappings.First(m => m.SrcColumnName == outCol.Name).TrgColumnName];
                 if (extCol != null)
                 {
                     // Marking a column read only creates the input column, which is then looked up

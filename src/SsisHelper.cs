@@ -62,8 +62,8 @@ namespace ssisGen
 
                 // Set column name in runtime header
                 IDTSName100 colName = col as IDTSName100;
-                // This name must equal the target column name for the name-based mapping to pick
-                // it up.
+                // The package generator finds this column's mapping, and so its target column, by
+                // this name.
                 colName.Name = mapping.SrcColumnName;
             }
 
