@@ -38,7 +38,8 @@ if [ ! -f "$keytab" ]; then
   kadmin.local -q "ktadd -k $keytab user"
 fi
 pgrep -x krb5kdc >/dev/null || krb5kdc
-kinit -k -t "$keytab" user
+for _ in $(seq 30); do kinit -k -t "$keytab" user 2>/dev/null && break; sleep 1; done
+klist -s
 
 answers() { (exec 3<>/dev/tcp/127.0.0.1/1433) 2>/dev/null; }
 if ! answers; then
