@@ -9,7 +9,7 @@ namespace ssisGen
     // Needs the SQL Server stand-in that stubs/start.sh starts.
     public class SqlHelperTests
     {
-        internal static List<string> ReadColumns(string table)
+        static List<string> ReadColumns(string table)
         {
             List<string> columns = new List<string>();
             using (SqlConnection connection = new SqlConnection("Data Source=db-server.example;Initial Catalog=ssisgen;Integrated Security=True"))
