@@ -52,8 +52,8 @@ namespace ssisGen
                 col.DataType = DataType.DT_STR;
                 col.ColumnWidth = 255;   // width usually compat
                 col.MaximumWidth = 255;  // optional
-                // Every column uses the same delimiter, including the last, which shares the row
-                // delimiter position in practice.
+                // Every column but the last, which ends at the row delimiter below, ends at the field
+                // delimiter.
                 col.ColumnDelimiter = requestMetadata.FieldDelimiter;
                 col.ColumnType = "Delimited";
                 // A null qualifier counts as qualified, since only the empty string turns this
@@ -66,6 +66,8 @@ namespace ssisGen
                 // this name.
                 colName.Name = mapping.SrcColumnName;
             }
+            if (flatfile.Columns.Count > 0)
+                flatfile.Columns[flatfile.Columns.Count - 1].ColumnDelimiter = flatfile.RowDelimiter;
 
             return connectionManager;
         }

@@ -39,6 +39,7 @@ namespace ssisGen
             XElement[] fileColumns = package.Descendants("FlatFile").Elements("Column").ToArray();
             Assert.Equal(new[] { "no", "customer", "at" }, fileColumns.Select(c => (string)c.Attribute("Name")));
             Assert.All(fileColumns, c => Assert.Equal("false", (string)c.Attribute("TextQualified")));
+            Assert.Equal(new[] { ",", ",", "\r\n" }, fileColumns.Select(c => (string)c.Attribute("ColumnDelimiter")));
 
             XElement destination = package.Descendants("Component").Single(c => (string)c.Attribute("Name") == "OLE DB Destination");
             Assert.Equal("[dbo].[" + request.FileName + "]",
