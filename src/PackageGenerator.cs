@@ -140,8 +140,9 @@ namespace ssisGen
             {
                 // Skipped so the identity column is filled by the database.
                 if (outCol.Name.ToLower().Equals("id")) continue;
-                // The external column is the target column of the mapping this source column comes from.
-                IDTSExternalMetadataColumn100 extCol = extCols[requestMetadata.Mappings.First(m => m.SrcColumnName == outCol.Name).TrgColumnName];
+                // The external column is the target column of the mapping this source column comes from,
+                // or null where the table lacks it; the collection's indexer throws for a missing name.
+                IDTSExternalMetadataColumn100 extCol = extCols.Cast<IDTSExternalMetadataColumn100>().FirstOrDefault(c => c.Name == requestMetadata.Mappings.First(m => m.SrcColumnName == outCol.Name).TrgColumnName);
                 if (extCol != null)
                 {
                     // Marking a column read only creates the input column, which is then looked up

@@ -47,6 +47,11 @@ namespace ssisGen
             Assert.Equal(new[] { "no>order_no", "customer>customer", "at>ordered_at" },
                 destination.Descendants("InputColumn").Select(c => c.Attribute("Name").Value + ">" + (string)c.Attribute("ExternalColumn")));
             Assert.DoesNotContain("id", destination.Descendants("ExternalColumn").Select(c => (string)c.Attribute("Name")));
+
+            // The table exists, so it keeps its columns and lacks this one, which stays unmapped.
+            request.Mappings[2].TrgColumnName = "missing";
+            PackageGenerator.GenerateSsisPackage(request);
+            Assert.Equal(2, XElement.Load(Path.Combine(folder, request.FileName + ".dtsx")).Descendants("InputColumn").Count());
         }
 
         [Theory]

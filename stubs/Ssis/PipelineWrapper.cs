@@ -134,12 +134,6 @@ namespace Microsoft.SqlServer.Dts.Pipeline.Wrapper
 
     public class IDTSExternalMetadataColumnCollection100 : List<IDTSExternalMetadataColumn100>
     {
-        // Null for a name the collection lacks.
-        public IDTSExternalMetadataColumn100 this[string name]
-        {
-            get { return Find(c => c.Name == name); }
-        }
-
         public void RemoveObjectByID(int id)
         {
             RemoveAll(c => c.ID == id);
