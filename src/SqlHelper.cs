@@ -34,10 +34,10 @@ namespace ssisGen
                     case "varchar":
                         dataType = "VARCHAR(255)";
                         break;
-                    // A mapping of this type gives a second identity column next to id, and SQL
-                    // Server allows only one per table.
+                    // SQL Server allows one identity column per table, and id is it, so this one
+                    // is a plain INT.
                     case "identity":
-                        dataType = "INT IDENTITY(1,1)";
+                        dataType = "INT";
                         break;
                     case "int":
                         dataType = "INT";

@@ -42,7 +42,7 @@ namespace ssisGen
                     new Mapping { SrcColumnName = "e", TrgColumnName = "note", Datatype = "text" }
                 }
             };
-            List<string> expected = new List<string> { "id int identity", "name varchar", "key int identity", "count int", "at datetime", "done bit", "note varchar" };
+            List<string> expected = new List<string> { "id int identity", "name varchar", "key int", "count int", "at datetime", "done bit", "note varchar" };
 
             SqlHelper.CreateDestinationTable(request);
             Assert.Equal(expected, ReadColumns(request.FileName));
