@@ -84,8 +84,6 @@ namespace ssisGen
                 SqlCommand command = new SqlCommand(createTableQuery, connection);
                 command.ExecuteNonQuery();
                 Console.WriteLine("Destination table created successfully");
-                // Close is skipped when a step throws; the connection is not disposed on that
-                // path.
                 connection.Close();
             }
             catch (SqlException ex)
@@ -97,6 +95,10 @@ namespace ssisGen
             catch (Exception mainex)
             {
                 throw new Exception("Failed to create Destination table: " + mainex.Message);
+            }
+            finally
+            {
+                connection.Dispose();
             }
         }
     }
