@@ -15,9 +15,7 @@ namespace ssisGen
         {
             if (args.Length == 0) { Console.WriteLine("Path is missing"); return; }
             string filePath = args[0];
-            // A missing path still runs, but against a fixed fallback file, so a typo is not
-            // reported.
-            if (!File.Exists(filePath)) filePath = @"C:\Users\user\Desktop\sample.txt"; 
+            if (!File.Exists(filePath)) { Console.WriteLine("Request file not found: " + filePath); return; }
 
             // Table creation and package generation both depend on this request; a null result
             // fails on first member access.
