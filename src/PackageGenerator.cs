@@ -142,7 +142,8 @@ namespace ssisGen
                 if (outCol.Name.ToLower().Equals("id")) continue;
                 // The external column is the target column of the mapping this source column comes from,
                 // or null where the table lacks it; the collection's indexer throws for a missing name.
-                IDTSExternalMetadataColumn100 extCol = extCols.Cast<IDTSExternalMetadataColumn100>().FirstOrDefault(c => c.Name == requestMetadata.Mappings.First(m => m.SrcColumnName == outCol.Name).TrgColumnName);
+                string trgColumnName = requestMetadata.Mappings.First(m => m.SrcColumnName == outCol.Name).TrgColumnName;
+                IDTSExternalMetadataColumn100 extCol = extCols.Cast<IDTSExternalMetadataColumn100>().FirstOrDefault(c => c.Name == trgColumnName);
                 if (extCol != null)
                 {
                     // Marking a column read only creates the input column, which is then looked up
