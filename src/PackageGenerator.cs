@@ -121,7 +121,7 @@ namespace ssisGen
             IDTSInputColumnCollection100 inputCols = destInput.InputColumnCollection;
             IDTSExternalMetadataColumnCollection100 extCols = destInput.ExternalMetadataColumnCollection;
 
-            IDTSOutputColumnCollection100 airportOut = flatFileSource.OutputCollection[0].OutputColumnCollection;
+            IDTSOutputColumnCollection100 flatFileOutputCols = flatFileSource.OutputCollection[0].OutputColumnCollection;
 
             // strip the id column from destination metadata so it is not mapped
             foreach (IDTSExternalMetadataColumn100 v in extCols)
@@ -136,7 +136,7 @@ namespace ssisGen
             }
 
             // Map columns by name
-            foreach (IDTSOutputColumn100 outCol in airportOut)
+            foreach (IDTSOutputColumn100 outCol in flatFileOutputCols)
             {
                 // Skipped so the identity column is filled by the database.
                 if (outCol.Name.ToLower().Equals("id")) continue;
