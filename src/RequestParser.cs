@@ -17,10 +17,7 @@ namespace ssisGen
             String Request = File.ReadAllText(RequestFilePath);
 
 
-            RequestMetadata result = JsonConvert.DeserializeObject<RequestMetadata>(Request);
-
-
-            return result;
+            return JsonConvert.DeserializeObject<RequestMetadata>(Request);
 
         }
     }
