@@ -64,7 +64,7 @@ namespace ssisGen
 
 
             // Prints the full script for every run.
-            Console.WriteLine("Target Table Creation: " + createQuery?.ToString());
+            Console.WriteLine("Target Table Creation: " + createQuery.ToString());
 
             return createQuery.ToString();
         }
