@@ -37,8 +37,6 @@ namespace ssisGen
                     // SQL Server allows one identity column per table, and id is it, so this one
                     // is a plain INT.
                     case "identity":
-                        dataType = "INT";
-                        break;
                     case "int":
                         dataType = "INT";
                         break;
